@@ -404,7 +404,7 @@ namespace PrinterToolbox
             PrinterInfo printer = SelectedPrinter;
             if (printer == null) return;
             bool ok = PrinterApi.SetDefaultPrinter(printer.Name);
-            Logger.Write(ok ? LogLevel.Info : LogLevel.Warn, (ok ? "已设置默认打印机：" : "设置默认打印机失败：") + printer.Name);
+            Logger.Write(ok ? LogLevel.Info : LogLevel.Warning, (ok ? "已设置默认打印机：" : "设置默认打印机失败：") + printer.Name);
             _shell.SetStatus(ok ? "已设置默认打印机：" + printer.Name : "设置默认打印机失败");
             // Refreshing moves the star and bold font to the new default.
             RefreshAsync();
@@ -460,7 +460,7 @@ namespace PrinterToolbox
             // Runs only after the user confirms. The refresh that follows drops the row if the
             // delete took effect.
             bool ok = PrinterApi.DeletePrinter(printer);
-            Logger.Write(ok ? LogLevel.Info : LogLevel.Warn, (ok ? "已删除打印机：" : "删除打印机失败：") + printer.Name);
+            Logger.Write(ok ? LogLevel.Info : LogLevel.Warning, (ok ? "已删除打印机：" : "删除打印机失败：") + printer.Name);
             _shell.SetStatus(ok ? "已删除打印机：" + printer.Name : "删除打印机失败，请确认权限");
             RefreshAsync();
         }
@@ -478,7 +478,7 @@ namespace PrinterToolbox
                 return;
             }
             bool ok = PrinterApi.CancelJob(printer.Name, job.Id);
-            Logger.Write(ok ? LogLevel.Info : LogLevel.Warn, string.Format("取消打印任务 #{0}（{1}）：{2}", job.Id, job.Document, ok ? "成功" : "失败"));
+            Logger.Write(ok ? LogLevel.Info : LogLevel.Warning, string.Format("取消打印任务 #{0}（{1}）：{2}", job.Id, job.Document, ok ? "成功" : "失败"));
             _shell.SetStatus(ok ? "已取消打印任务" : "取消任务失败，可能需要重启打印服务");
             LoadJobsForSelection();
         }
@@ -493,7 +493,7 @@ namespace PrinterToolbox
                 return;
             }
             bool ok = PrinterApi.PurgeJobs(printer.Name);
-            Logger.Write(ok ? LogLevel.Info : LogLevel.Warn, "清空打印队列 " + printer.Name + "：" + (ok ? "成功" : "失败"));
+            Logger.Write(ok ? LogLevel.Info : LogLevel.Warning, "清空打印队列 " + printer.Name + "：" + (ok ? "成功" : "失败"));
             _shell.SetStatus(ok ? "已清空打印队列" : "清空打印队列失败");
             // Job list and printer list are both reloaded: the list for the queue contents, the
             // refresh for the job-count column.

@@ -119,11 +119,11 @@ internal static class NetworkProbe
 
     public static bool LooksLikeIpAddress(string value) => IPAddress.TryParse(value.Trim(), out _);
 
-    public static IReadOnlyList<PortListener> GetTcpListeners(IEnumerable<int> ports)
+    public static IReadOnlyList<PortListener> GetTcpListeners(params int[] ports)
     {
         HashSet<int> wanted = new(ports);
         List<PortListener> result = [];
-        ProcessResult netstat = ShellRunner.Run("netstat.exe", "-ano -p tcp", 15000, readOutput: true);
+        ProcessResult netstat = ShellRunner.Run("netstat.exe", "-ano -p tcp", 15000, capture: true);
         foreach (string rawLine in netstat.StdOut.Split('\n'))
         {
             string line = rawLine.Trim();
@@ -147,3 +147,12 @@ internal static class NetworkProbe
         return result;
     }
 }
+
+internal sealed record PingResult(bool Success, long RoundtripTime, string Address, string StatusText);
+
+internal sealed record DiscoveredDevice(string Address, string HostName, IReadOnlyList<int> OpenPorts)
+{
+    public string PortsText => string.Join(" / ", OpenPorts);
+}
+
+internal sealed record PortListener(int Port, int ProcessId, string ProcessName);

@@ -9,13 +9,12 @@ if [ -z "${PTB_NETNS:-}" ]; then
   exec unshare -n env PTB_NETNS=1 xvfb-run -a "$0" "$@"
 fi
 ip link set lo up
-export PTB_HOST="$ROOT/.host/test"
-rm -rf "$PTB_HOST"
+export PTB_HOST="$ROOT/.host/test-$$"
 . "$ROOT/stubs/env.sh"
 start_site
+trap 'kill $SITE_PID 2>/dev/null; rm -rf "$PTB_HOST" "$PTB_HOST.xml"' EXIT
 cd "$PTB_HOST"
-results="$ROOT/.host/results.xml"
-rm -f "$results"
+results="$PTB_HOST.xml"
 status=0
 mono "$PTB_RUNNER" "$ROOT/tests/bin/Debug/net48/PrinterToolbox.Tests.dll" -noappdomain -xml "$results" "$@" || status=$?
 python3 - "$results" <<'PY' || status=1

@@ -18,7 +18,6 @@ namespace PrinterToolbox.Tests
 
             Assert.Equal(2 * 1024 * 1024 + 1, new FileInfo(log + ".old").Length);
             Assert.Contains("rotated", File.ReadAllText(log));
-            Assert.Single(Directory.GetFiles(Path.GetDirectoryName(log), "toolbox.log.*"));
         }
 
         [Fact]

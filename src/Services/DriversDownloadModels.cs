@@ -4,6 +4,10 @@ using System.IO;
 
 namespace PrinterToolbox.Services;
 
+internal sealed record DrvSearchResult(string Name, string Url, string Size, string Date, string Hits, string Category);
+
+internal sealed record DrvSearchPage(int Page, int TotalPages, int TotalCount, IReadOnlyList<DrvSearchResult> Items);
+
 internal sealed record DrvDownloadOption(string Label, string FileName, string PageUrl);
 
 internal sealed record DrvDriverDetail(

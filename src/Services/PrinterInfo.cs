@@ -42,3 +42,10 @@ internal sealed record PrinterDriverInfo(
     string Environment,
     string DriverPath,
     string Version);
+
+internal sealed record PrinterPortInfo(
+    string Name,
+    bool IsTcpIp,
+    string Address,
+    int PortNumber,
+    string Description);

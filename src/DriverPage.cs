@@ -125,7 +125,7 @@ namespace PrinterToolbox {
             _nextButton.Enabled = false;
             _pageLabel = UiKit.Caption("—", 8.5f, Theme.TextMuted);
             _pageLabel.AutoSize = false;
-            _pageLabel.Width = 120;
+            _pageLabel.Width = 96;
             _pageLabel.TextAlign = ContentAlignment.MiddleLeft;
 
             var pager = new Panel { Dock = DockStyle.Bottom, Height = 34, BackColor = Color.Transparent };
@@ -256,7 +256,7 @@ namespace PrinterToolbox {
             downloadCard.Resize += (_, _) => {
                 int w = downloadCard.ClientSize.Width;
                 downloadButtons.Location = new Point(Math.Max(320, w - 308), 10);
-                _downloadLabel.SetBounds(18, 10, Math.Max(160, w - 340), 20);
+                _downloadLabel.SetBounds(18, 10, Math.Max(160, w - 480), 20);
                 _downloadPercent.SetBounds(Math.Max(320, w - 460), 10, 150, 20);
                 _progressBar.SetBounds(18, 44, Math.Max(80, w - 44), 8);
             };

@@ -126,6 +126,22 @@ namespace PrinterToolbox
                 _pages[i].Visible = i == (int)tab;
                 _tabButtons[i].Kind = i == (int)tab ? ButtonKind.Primary : ButtonKind.Secondary;
             }
+            RelayoutLists(_pages[(int)tab]);
+        }
+
+        // Mono leaves a ListView's header under its rows when the list was laid out before its
+        // handle existed (an empty list on a page shown later); an empty update lays it out again.
+        private static void RelayoutLists(Control parent)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                if (child is ListView list)
+                {
+                    list.BeginUpdate();
+                    list.EndUpdate();
+                }
+                RelayoutLists(child);
+            }
         }
     }
 }

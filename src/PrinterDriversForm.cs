@@ -43,7 +43,7 @@ namespace PrinterToolbox
             _portList.Dock = DockStyle.Fill;
             portCard.Content.Controls.Add(_portList);
             _summaryLabel = UiKit.Caption("", 8.7F, Theme.TextSecondary);
-            _summaryLabel.Location = new Point(18, 12); _summaryLabel.AutoSize = false; _summaryLabel.Height = 20; _summaryLabel.Width = 480;
+            _summaryLabel.Location = new Point(214, 12); _summaryLabel.AutoSize = false; _summaryLabel.Height = 20; _summaryLabel.Width = 360;
             var refreshButton = UiKit.Button("刷新", ButtonKind.Secondary, 80, 32, 8.8F);
             refreshButton.Location = new Point(14, 6);
             var managementButton = UiKit.Button("打印管理", ButtonKind.Secondary, 96, 32, 8.8F);

@@ -10,6 +10,12 @@ namespace PrinterToolbox.Tests
     /// </summary>
     internal static class Host
     {
+        /// <summary>xunit.console runs from the test assembly's folder; the program runs in this one.</summary>
+        static Host()
+        {
+            Directory.SetCurrentDirectory(Root);
+        }
+
         public static string Root => Environment.GetEnvironmentVariable("PTB_HOST");
 
         public static string Path(string name) => System.IO.Path.Combine(Root, name);

@@ -101,12 +101,12 @@ namespace PrinterToolbox.Tests
         }
 
         [Fact]
-        public void StoppedSpoolerFailsWithTheRpcError()
+        public void StoppedSpoolerListsNoPrintersAndFailsWithTheRpcError()
         {
             Host.Reset();
             File.WriteAllText(Host.Path("services.tsv"), Host.Read("services.tsv").Replace("Spooler\t4", "Spooler\t1"));
 
-            Assert.Equal(1722, Assert.Throws<Win32Exception>(() => PrinterApi.GetPrinters()).NativeErrorCode);
+            Assert.Empty(PrinterApi.GetPrinters());
             Assert.Equal(1722, Assert.Throws<Win32Exception>(() => PrinterApi.GetJobs(Hp)).NativeErrorCode);
             Assert.False(PrinterApi.PurgeJobs(Hp));
         }

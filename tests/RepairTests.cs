@@ -13,12 +13,6 @@ namespace PrinterToolbox.Tests
 {
     public class RepairTests
     {
-        // xunit.console runs from the test assembly's folder; the program runs in the machine's folder.
-        public RepairTests()
-        {
-            Directory.SetCurrentDirectory(Host.Root);
-        }
-
         [Fact]
         public void StopCleanStartReportsEachStepAndEmptiesTheSpoolFolder()
         {
@@ -45,7 +39,9 @@ namespace PrinterToolbox.Tests
             List<(StepState State, string Message)> reports = Run("stop", "jobs", "offline", "default", "deadports");
 
             Assert.Equal((StepState.Success, "打印服务当前已停止"), reports[1]);
-            Assert.All(new[] { 3, 5, 7, 9 }, index => Assert.Equal((StepState.Failed, new Win32Exception(1722).Message), reports[index]));
+            Assert.Equal((StepState.Success, "没有卡住的打印任务"), reports[3]);
+            Assert.Equal((StepState.Warning, "系统中没有已安装的打印机"), reports[7]);
+            Assert.Equal((StepState.Failed, new Win32Exception(1722).Message), reports[9]);
         }
 
         [Fact]

@@ -38,7 +38,7 @@ internal sealed class DrvSkyClient
     public async Task<DrvSearchPage> SearchAsync(string keyword, int page, bool byUpdate, CancellationToken ct)
     {
         string url = $"{BaseUrl}/search?keyword={Uri.EscapeDataString(keyword)}&page={page}&order={(byUpdate ? "date" : "hits")}";
-        string html = await GetPageAsync(url, ct).ConfigureAwait(false);
+        (string html, string address) = await GetPageAsync(url, ct).ConfigureAwait(false);
         Match info = Regex.Match(html, "class=\"total\">(\\d+)<.*?class=\"page\">(\\d+)<.*?class=\"pages\">(\\d+)<", RegexOptions.Singleline);
         if (!info.Success) throw new DrvSkyException("无法读取驱动天空的搜索结果页面");
         var items = new List<DrvSearchResult>();
@@ -47,7 +47,7 @@ internal sealed class DrvSkyClient
             string li = item.Groups[1].Value;
             Match a = Regex.Match(li, "<a class=\"title\" href=\"([^\"]+)\">(.*?)</a>", RegexOptions.Singleline);
             if (!a.Success) continue;
-            items.Add(new DrvSearchResult(Text(a.Groups[2].Value), Absolute(url, a.Groups[1].Value),
+            items.Add(new DrvSearchResult(Text(a.Groups[2].Value), Absolute(address, a.Groups[1].Value),
                 Span(li, "size"), Span(li, "date"), Span(li, "hits"), Span(li, "cat")));
         }
         return new DrvSearchPage(int.Parse(info.Groups[2].Value), int.Parse(info.Groups[3].Value), int.Parse(info.Groups[1].Value), items);
@@ -56,7 +56,7 @@ internal sealed class DrvSkyClient
     /// <summary>Null when the page holds no driver.</summary>
     public async Task<DrvDriverDetail> GetDetailAsync(string url, CancellationToken ct)
     {
-        string html = await GetPageAsync(url, ct).ConfigureAwait(false);
+        (string html, string address) = await GetPageAsync(url, ct).ConfigureAwait(false);
         Match name = Regex.Match(html, "<h1 class=\"name\">(.*?)</h1>", RegexOptions.Singleline);
         if (!name.Success) return null;
         var info = new Dictionary<string, string>();
@@ -69,7 +69,7 @@ internal sealed class DrvSkyClient
             specs.Add(new(Text(m.Groups[1].Value), Text(m.Groups[2].Value)));
         string hardwareIds = string.Join("\r\n", Regex.Matches(html, "<code>(.*?)</code>").Cast<Match>().Select(m => Text(m.Groups[1].Value)));
         var downloads = Regex.Matches(html, "<a class=\"down\" href=\"([^\"]+)\" data-file=\"([^\"]*)\">(.*?)</a>").Cast<Match>()
-            .Select(m => new DrvDownloadOption(Text(m.Groups[3].Value), Text(m.Groups[2].Value), Absolute(url, m.Groups[1].Value)))
+            .Select(m => new DrvDownloadOption(Text(m.Groups[3].Value), Text(m.Groups[2].Value), Absolute(address, m.Groups[1].Value)))
             .ToList();
         string Info(string key) => info.TryGetValue(key, out string value) ? value : string.Empty;
         return new DrvDriverDetail(Text(name.Groups[1].Value), url, Info("驱动类别"), specs, hardwareIds, downloads,
@@ -79,10 +79,10 @@ internal sealed class DrvSkyClient
     /// <summary>Cloud-disk links (网盘/云盘) are not direct.</summary>
     public async Task<IReadOnlyList<DrvDirectLink>> GetDownloadLinksAsync(string pageUrl, CancellationToken ct)
     {
-        string html = await GetPageAsync(pageUrl, ct).ConfigureAwait(false);
+        (string html, string address) = await GetPageAsync(pageUrl, ct).ConfigureAwait(false);
         string list = Regex.Match(html, "<ul class=\"down-links\">(.*?)</ul>", RegexOptions.Singleline).Value;
         return Regex.Matches(list, "<a href=\"([^\"]+)\"[^>]*>(.*?)</a>", RegexOptions.Singleline).Cast<Match>()
-            .Select(m => new DrvDirectLink(Text(m.Groups[2].Value), Absolute(pageUrl, m.Groups[1].Value), !Regex.IsMatch(m.Groups[2].Value, "网盘|云盘")))
+            .Select(m => new DrvDirectLink(Text(m.Groups[2].Value), Absolute(address, m.Groups[1].Value), !Regex.IsMatch(m.Groups[2].Value, "网盘|云盘")))
             .ToList();
     }
 
@@ -126,10 +126,11 @@ internal sealed class DrvSkyClient
         return safe.Length == 0 ? "driver" : safe;
     }
 
-    async Task<string> GetPageAsync(string url, CancellationToken ct)
+    /// <summary>The page and the address it came from (after a fallback), for its relative links.</summary>
+    async Task<(string Html, string Address)> GetPageAsync(string url, CancellationToken ct)
     {
         using HttpResponseMessage response = await GetAsync(url, HttpCompletionOption.ResponseContentRead, ct).ConfigureAwait(false);
-        return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+        return (await response.Content.ReadAsStringAsync().ConfigureAwait(false), response.RequestMessage.RequestUri.AbsoluteUri);
     }
 
     async Task<HttpResponseMessage> GetAsync(string url, HttpCompletionOption option, CancellationToken ct)

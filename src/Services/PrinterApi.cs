@@ -24,6 +24,7 @@ namespace PrinterToolbox.Services
         private const int PrinterAccessUse = 0x8;
         private const int PrinterAllAccess = 0xF000C;
         private const int ErrorInsufficientBuffer = 122;
+        private const int ErrorRpcServerUnavailable = 1722;
         private const string TcpMonitor = "Standard TCP/IP Port";
         private const string TcpPortsKey = @"SYSTEM\CurrentControlSet\Control\Print\Monitors\Standard TCP/IP Port\Ports\";
 
@@ -137,8 +138,19 @@ namespace PrinterToolbox.Services
         public static IReadOnlyList<PrinterInfo> GetPrinters()
         {
             string defaultName = GetDefaultPrinterName();
-            return Enumerate<PrinterInfo2>((IntPtr b, int s, out int n, out int r) =>
-                EnumPrinters(PrinterEnumLocal | PrinterEnumConnections, null, 2, b, s, out n, out r)).ConvertAll(p => new PrinterInfo(
+            List<PrinterInfo2> printers;
+            try
+            {
+                printers = Enumerate<PrinterInfo2>((IntPtr b, int s, out int n, out int r) =>
+                    EnumPrinters(PrinterEnumLocal | PrinterEnumConnections, null, 2, b, s, out n, out r));
+            }
+            catch (Win32Exception ex) when (ex.NativeErrorCode == ErrorRpcServerUnavailable)
+            {
+                // A stopped spooler has no printers to list; the pages then hint at starting it.
+                return new PrinterInfo[0];
+            }
+
+            return printers.ConvertAll(p => new PrinterInfo(
                 p.PrinterName,
                 p.DriverName ?? string.Empty,
                 p.PortName ?? string.Empty,

@@ -88,7 +88,7 @@ namespace PrinterToolbox
       uncRow.Controls.Add(_uncBox, 0, 0);
       uncRow.Controls.Add(_testShareButton, 1, 0);
       AddRow(uncRow, 38, 4, leftLayout);
-      AddRow(_shareStatusLabel, 18, 6, leftLayout);
+      AddRow(_shareStatusLabel, 20, 6, leftLayout);
 
       var connectRow = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, BackColor = Color.White, Margin = Padding.Empty };
       _connectButton = UiKit.Button("连接并添加", ButtonKind.Primary, 128, 38, 9.2f);

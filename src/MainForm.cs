@@ -31,7 +31,6 @@ namespace PrinterToolbox
             var brandLabel = UiKit.Caption(AppInfo.BrandLine, 9F, Theme.TextSecondary);
             brandLabel.Location = new Point(22, 40);
             var versionLabel = UiKit.Caption("版本 " + AppInfo.Version + " · " + AppInfo.CompanyName, 8.6F, Theme.TextMuted);
-            versionLabel.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             header.Controls.AddRange(new Control[] { titleLabel, brandLabel, versionLabel });
             header.Resize += (_, __) => versionLabel.Location = new Point(header.Width - versionLabel.Width - 20, 26);
 
@@ -55,7 +54,7 @@ namespace PrinterToolbox
                 content.Controls.Add(page);
             }
 
-            var statusBar = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Margin = Padding.Empty };
+            var statusBar = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Margin = Padding.Empty, Padding = new Padding(0, 0, 116, 0) };
             _statusLabel = UiKit.Caption("就绪", 8.8F, Theme.TextSecondary);
             _statusLabel.AutoSize = false;
             _statusLabel.AutoEllipsis = true;
@@ -63,11 +62,9 @@ namespace PrinterToolbox
             _statusLabel.Dock = DockStyle.Fill;
             _statusLabel.Padding = new Padding(14, 0, 0, 0);
             var logButton = UiKit.Button("运行日志", ButtonKind.Secondary, 92, 26, 8.6F);
-            logButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             logButton.Click += (_, __) => ShowLog();
-            statusBar.Controls.Add(_statusLabel);
             statusBar.Controls.Add(logButton);
-            logButton.BringToFront();
+            statusBar.Controls.Add(_statusLabel);
             statusBar.Resize += (_, __) => logButton.Location = new Point(statusBar.Width - logButton.Width - 12, (statusBar.Height - logButton.Height) / 2);
 
             var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4, BackColor = Theme.Background };

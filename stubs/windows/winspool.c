@@ -394,7 +394,7 @@ BOOL DeletePrinterConnectionW(WCHAR *pName)
     char *name = utf8(pName);
     BOOL ok = remove_printer(name, 1);
     free(name);
-    return ok ? 1 : fail(ERR_INVALID_PRINTER_NAME);
+    return ok;
 }
 
 BOOL EnumPrinterDriversW(WCHAR *pName, WCHAR *pEnvironment, DWORD Level, uint8_t *pDriverInfo, DWORD cbBuf, DWORD *pcbNeeded, DWORD *pcReturned)

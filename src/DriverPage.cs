@@ -125,7 +125,7 @@ namespace PrinterToolbox {
             _nextButton.Enabled = false;
             _pageLabel = UiKit.Caption("—", 8.5f, Theme.TextMuted);
             _pageLabel.AutoSize = false;
-            _pageLabel.Width = 96;
+            _pageLabel.Size = new Size(96, 22);
             _pageLabel.TextAlign = ContentAlignment.MiddleLeft;
 
             var pager = new Panel { Dock = DockStyle.Bottom, Height = 34, BackColor = Color.Transparent };

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Threading.Tasks;
 using Microsoft.Win32;
 
 namespace PrinterToolbox.Services
@@ -292,15 +291,14 @@ namespace PrinterToolbox.Services
             return ShellRunner.PrintUi($"/k /n \"{printer}\"").ExitCode == 0;
         }
 
-        // The queue and properties windows keep rundll32 running while open, so nothing waits for them.
         public static void OpenPrinterQueue(string printer)
         {
-            Task.Run(() => ShellRunner.PrintUi($"/o /n \"{printer}\""));
+            ShellRunner.PrintUi($"/o /n \"{printer}\"");
         }
 
         public static void OpenPrinterProperties(string printer)
         {
-            Task.Run(() => ShellRunner.PrintUi($"/p /n \"{printer}\""));
+            ShellRunner.PrintUi($"/p /n \"{printer}\"");
         }
 
         /// <summary>

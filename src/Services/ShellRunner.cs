@@ -7,6 +7,7 @@ namespace PrinterToolbox.Services
 {
     /// <summary>
     /// A negative ExitCode means the program could not be started or ran past its timeout.
+    /// A timeout of 0 starts the program and leaves it running.
     /// </summary>
     internal sealed record ProcessResult(int ExitCode, string StdOut, string StdErr);
 
@@ -35,6 +36,10 @@ namespace PrinterToolbox.Services
                         process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (stderr) stderr.AppendLine(e.Data); };
                     }
                     process.Start();
+                    if (timeoutMilliseconds == 0)
+                    {
+                        return new ProcessResult(0, string.Empty, string.Empty);
+                    }
                     if (capture)
                     {
                         process.BeginOutputReadLine();
@@ -58,7 +63,10 @@ namespace PrinterToolbox.Services
 
         public static ProcessResult PrintUi(string arguments)
         {
-            return Run(Path.Combine(Environment.SystemDirectory, "rundll32.exe"), "printui.dll,PrintUIEntry " + arguments, 120000, true);
+            // Connecting a share (/in) and the test page (/k) report through their exit code; the other
+            // commands open a window that keeps rundll32 running while it is open, so nothing waits for them.
+            bool waits = arguments.StartsWith("/in ") || arguments.StartsWith("/k ");
+            return Run(Path.Combine(Environment.SystemDirectory, "rundll32.exe"), "printui.dll,PrintUIEntry " + arguments, waits ? 120000 : 0, waits);
         }
 
         public static void Open(string fileName, string arguments = null)

@@ -297,8 +297,8 @@ namespace PrinterToolbox {
             };
             _searchButton.Click += async (_, _) => await SearchAsync(1);
             _localModelButton.Click += (_, _) => ShowLocalPrinterMenu();
-            _prevButton.Click += async (_, _) => { if (_page > 1) await SearchAsync(_page - 1); };
-            _nextButton.Click += async (_, _) => { if (_page < _totalPages) await SearchAsync(_page + 1); };
+            _prevButton.Click += async (_, _) => { if (_page > 1) { _searchBox.Value = _keyword; await SearchAsync(_page - 1); } };
+            _nextButton.Click += async (_, _) => { if (_page < _totalPages) { _searchBox.Value = _keyword; await SearchAsync(_page + 1); } };
 
             _results.SelectedIndexChanged += async (_, _) => {
                 if (_results.SelectedItems.Count == 0) return;
@@ -332,6 +332,7 @@ namespace PrinterToolbox {
                 return;
             }
             var menu = new ContextMenuStrip { Font = Theme.UiFont(9.2f) };
+            menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
             foreach (var p in printers) {
                 string keyword = string.IsNullOrWhiteSpace(p.DriverName) ? p.Name : p.DriverName;
                 var item = new ToolStripMenuItem($"{p.Name}  →  {keyword}") { Tag = keyword };

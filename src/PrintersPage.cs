@@ -166,7 +166,7 @@ namespace PrinterToolbox
             _propertiesButton.Click += (_, __) => OpenProperties();
             _deleteButton.Click += (_, __) => DeletePrinter();
             _devicesButton.Click += (_, __) => ShellRunner.Open("control.exe", "/name Microsoft.DevicesAndPrinters");
-            _driversButton.Click += (_, __) => new PrinterDriversForm().ShowDialog(FindForm());
+            _driversButton.Click += (_, __) => { using (var form = new PrinterDriversForm()) form.ShowDialog(FindForm()); };
 
             // Each selection change reloads jobs. Stale loads are dropped through _jobLoadVersion.
             _printerList.SelectedIndexChanged += (_, __) => { LoadJobsForSelection(); UpdateButtons(); };
@@ -415,10 +415,8 @@ namespace PrinterToolbox
             PrinterInfo printer = SelectedPrinter;
             if (printer == null) return;
             bool ok = PrinterApi.PrintTestPage(printer.Name);
-            // The result is logged, but the status line reads the same whether or not sending
-            // worked.
             Logger.Info(string.Format("发送打印测试页：{0}（{1}）", printer.Name, ok));
-            _shell.SetStatus("已向“" + printer.Name + "”发送打印测试页");
+            _shell.SetStatus(ok ? "已向“" + printer.Name + "”发送打印测试页" : "发送打印测试页失败：" + printer.Name);
         }
 
         private void OpenQueue()

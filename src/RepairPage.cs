@@ -483,19 +483,30 @@ namespace PrinterToolbox
         {
             SetRunning(true);
             _shell.SetStatus("正在启动打印服务…");
-            var result = await Task.Run(() =>
+            try
             {
-                string message;
-                // WaitForState runs only if TryStart succeeded. The message shown comes from
-                // whichever call ran last.
-                bool ok = SpoolerService.TryStart(out message) && SpoolerService.WaitForState(true, 20000, out message);
-                return new { Ok = ok, Message = message };
-            });
-            Logger.Write(result.Ok ? LogLevel.Success : LogLevel.Error, "启动打印服务：" + result.Message);
-            _shell.SetStatus(result.Message);
-            if (!result.Ok) MessageBox.Show(result.Message, "打印机工具箱", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            SetRunning(false);
-            await RefreshDashboardAsync();
+                var result = await Task.Run(() =>
+                {
+                    string message;
+                    // WaitForState runs only if TryStart succeeded. The message shown comes from
+                    // whichever call ran last.
+                    bool ok = SpoolerService.TryStart(out message) && SpoolerService.WaitForState(true, 20000, out message);
+                    return new { Ok = ok, Message = message };
+                });
+                Logger.Write(result.Ok ? LogLevel.Success : LogLevel.Error, "启动打印服务：" + result.Message);
+                _shell.SetStatus(result.Message);
+                if (!result.Ok) MessageBox.Show(result.Message, "打印机工具箱", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("启动打印服务失败：" + ex.Message);
+                _shell.SetStatus("启动打印服务失败：" + ex.Message);
+            }
+            finally
+            {
+                SetRunning(false);
+                await RefreshDashboardAsync();
+            }
         }
 
         private async Task StopServiceAsync()
@@ -507,43 +518,65 @@ namespace PrinterToolbox
             }
             SetRunning(true);
             _shell.SetStatus("正在停止打印服务…");
-            var result = await Task.Run(() =>
+            try
             {
-                string message;
-                bool ok = SpoolerService.TryStop(out message) && SpoolerService.WaitForState(false, 20000, out message);
-                return new { Ok = ok, Message = message };
-            });
-            Logger.Write(result.Ok ? LogLevel.Success : LogLevel.Error, "停止打印服务：" + result.Message);
-            _shell.SetStatus(result.Message);
-            if (!result.Ok) MessageBox.Show(result.Message, "打印机工具箱", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            SetRunning(false);
-            await RefreshDashboardAsync();
+                var result = await Task.Run(() =>
+                {
+                    string message;
+                    bool ok = SpoolerService.TryStop(out message) && SpoolerService.WaitForState(false, 20000, out message);
+                    return new { Ok = ok, Message = message };
+                });
+                Logger.Write(result.Ok ? LogLevel.Success : LogLevel.Error, "停止打印服务：" + result.Message);
+                _shell.SetStatus(result.Message);
+                if (!result.Ok) MessageBox.Show(result.Message, "打印机工具箱", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("停止打印服务失败：" + ex.Message);
+                _shell.SetStatus("停止打印服务失败：" + ex.Message);
+            }
+            finally
+            {
+                SetRunning(false);
+                await RefreshDashboardAsync();
+            }
         }
 
         private async Task RestartServiceAsync()
         {
             SetRunning(true);
             _shell.SetStatus("正在重启打印服务…");
-            var result = await Task.Run(() =>
+            try
             {
-                string message;
-                // The service is stopped only if it is running. The results of that stop and its
-                // wait are not checked, so success depends only on the start and the wait that
-                // follows.
-                if (SpoolerService.GetStatus().Running)
+                var result = await Task.Run(() =>
                 {
-                    SpoolerService.TryStop(out message);
-                    SpoolerService.WaitForState(false, 15000, out message);
-                }
-                bool ok = SpoolerService.TryStart(out message) && SpoolerService.WaitForState(true, 20000, out message);
-                return new { Ok = ok, Message = message };
-            });
-            Logger.Write(result.Ok ? LogLevel.Success : LogLevel.Error, "重启打印服务：" + result.Message);
-            // Unlike start and stop, a failed restart is reported only in the log and status line,
-            // with no dialog.
-            _shell.SetStatus(result.Message);
-            SetRunning(false);
-            await RefreshDashboardAsync();
+                    string message;
+                    // The service is stopped only if it is running. The results of that stop and its
+                    // wait are not checked, so success depends only on the start and the wait that
+                    // follows.
+                    if (SpoolerService.GetStatus().Running)
+                    {
+                        SpoolerService.TryStop(out message);
+                        SpoolerService.WaitForState(false, 15000, out message);
+                    }
+                    bool ok = SpoolerService.TryStart(out message) && SpoolerService.WaitForState(true, 20000, out message);
+                    return new { Ok = ok, Message = message };
+                });
+                Logger.Write(result.Ok ? LogLevel.Success : LogLevel.Error, "重启打印服务：" + result.Message);
+                // Unlike start and stop, a failed restart is reported only in the log and status line,
+                // with no dialog.
+                _shell.SetStatus(result.Message);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("重启打印服务失败：" + ex.Message);
+                _shell.SetStatus("重启打印服务失败：" + ex.Message);
+            }
+            finally
+            {
+                SetRunning(false);
+                await RefreshDashboardAsync();
+            }
         }
 
         private async Task ClearPrintTasksAsync()

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Microsoft.Win32;
 using PrinterToolbox.Services;
 using Xunit;
 
@@ -118,6 +119,22 @@ namespace PrinterToolbox.Tests
             {
                 listener.Stop();
             }
+        }
+
+        [Fact]
+        public void GuestAccessKeepsTheBlankPasswordLimitAndFailsWhenTheRegistryCannotBeWritten()
+        {
+            Host.Reset();
+            Assert.Equal(StepState.Success, Run("share_guest")[1].State);
+            using (RegistryKey lsa = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Lsa"))
+            {
+                Assert.Equal(1, lsa.GetValue("LimitBlankPasswordUse"));
+            }
+
+            // A file where the key's folder would be makes the stand-in registry refuse the write.
+            Host.Reset();
+            File.WriteAllText(Host.Path(Path.Combine("registry", "LocalMachine", "system", "currentcontrolset", "control", "lsa")), string.Empty);
+            Assert.Equal(StepState.Failed, Run("share_guest")[1].State);
         }
 
         private static List<(StepState State, string Message)> Run(params string[] ids)

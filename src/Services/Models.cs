@@ -107,11 +107,11 @@ namespace PrinterToolbox.Services
             }
 
             string shareName = path.Split('\\').Last();
-            // Polling, not the exit code, decides success. A match is any printer whose name ends
-            // with the last path segment (e.g. "hp" from \\srv\hp) or whose port equals the full
-            // path.
+            // Polling, not the exit code, decides success. A match is any network printer whose name
+            // ends with the last path segment (e.g. "\\hp" from \\srv\hp) or whose port equals the
+            // full path; local printer names hold no backslash.
             bool added = await WaitUntilAsync(() => PrinterApi.GetPrinters().Any(printer =>
-                printer.Name.EndsWith(shareName, StringComparison.OrdinalIgnoreCase) ||
+                printer.Name.EndsWith("\\" + shareName, StringComparison.OrdinalIgnoreCase) ||
                 printer.PortName.Equals(path, StringComparison.OrdinalIgnoreCase)), TimeSpan.FromSeconds(18), cancellationToken).ConfigureAwait(false);
 
             if (added)

@@ -91,7 +91,9 @@ internal static class NetworkProbe
             string address = prefix + host;
             // The slot is taken before the task starts and freed in its finally, capping how many
             // hosts are probed at once.
-            await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+            // On cancellation the started probes are awaited first, since each frees its slot in the gate.
+            try { await gate.WaitAsync(cancellationToken).ConfigureAwait(false); }
+            catch (OperationCanceledException) { await Task.WhenAll(tasks).ConfigureAwait(false); throw; }
             tasks.Add(Task.Run(async () =>
             {
                 try

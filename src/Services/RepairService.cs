@@ -221,6 +221,7 @@ namespace PrinterToolbox.Services
         {
             int printerCount = 0;
             int jobCount = 0;
+            int failed = 0;
             foreach (PrinterInfo printer in PrinterApi.GetPrinters())
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -230,11 +231,20 @@ namespace PrinterToolbox.Services
                     continue;
                 }
 
-                printerCount++;
                 if (PrinterApi.PurgeJobs(printer.Name))
                 {
+                    printerCount++;
                     jobCount += jobs.Count;
                 }
+                else
+                {
+                    failed++;
+                }
+            }
+
+            if (failed > 0)
+            {
+                return (StepState.Warning, $"{failed} 台打印机的任务清空失败" + (jobCount > 0 ? $"，已清空 {printerCount} 台打印机的 {jobCount} 个任务" : string.Empty));
             }
 
             return jobCount > 0
@@ -269,6 +279,10 @@ namespace PrinterToolbox.Services
                 catch (System.Exception ex)
                 {
                     Logger.Warn("结束 spoolsv 进程失败：" + ex.Message);
+                }
+                finally
+                {
+                    process.Dispose();
                 }
             }
 
@@ -709,7 +723,7 @@ namespace PrinterToolbox.Services
             WriteDword(@"SYSTEM\CurrentControlSet\Services\LanmanWorkstation\Parameters",
                 "AllowInsecureGuestAuth", 1, "允许来宾访问", changed);
 
-            WriteDword(@"SYSTEM\CurrentControlSet\Control\Lsa", "LimitBlankPasswordUse", 0, "允许空密码账户", changed);
+            WriteDword(@"SYSTEM\CurrentControlSet\Control\Lsa", "LimitBlankPasswordUse", 1, "空密码账户仅限本机登录", changed);
             WriteDword(@"SYSTEM\CurrentControlSet\Control\Lsa", "restrictanonymous", 0, "允许匿名枚举", changed);
             WriteDword(@"SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters", "RestrictNullSessAccess", 0, "允许空会话访问共享", changed);
 
@@ -854,7 +868,7 @@ namespace PrinterToolbox.Services
                 : (StepState.Success, "已调整：" + string.Join("、", notes) + detail);
         }
 
-        /// <summary>写入 DWORD 并记录变更明细；读到相同值时完全跳过，保证幂等。</summary>
+        /// <summary>写入 DWORD 并记录变更明细；读到相同值时完全跳过，保证幂等；写入失败时抛出，由所在步骤报告失败。</summary>
         private static void WriteDword(string subKey, string valueName, int value, string label, System.Collections.Generic.List<string> changed)
         {
             try
@@ -874,6 +888,7 @@ namespace PrinterToolbox.Services
             catch (System.Exception ex)
             {
                 Logger.Warn($"写入注册表 {subKey}\\{valueName} 失败：{ex.Message}");
+                throw;
             }
         }
 

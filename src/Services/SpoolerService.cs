@@ -151,6 +151,10 @@ namespace PrinterToolbox.Services
                     {
                         Logger.Warn("结束 spoolsv 进程失败：" + ex.Message);
                     }
+                    finally
+                    {
+                        process.Dispose();
+                    }
                 }
             }
 

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Text;
 using System.Windows.Forms;
 using PrinterToolbox.Controls;
@@ -223,7 +225,7 @@ namespace PrinterToolbox
         {
             try
             {
-                if (System.IO.File.Exists(Logger.LogFilePath))
+                if (File.Exists(Logger.LogFilePath))
                 {
                     ShellRunner.Open(Logger.LogFilePath);
                 }
@@ -249,15 +251,15 @@ namespace PrinterToolbox
         private const int MaxEntries = 2000;
 
         private static readonly object SyncRoot = new object();
-        private static readonly System.Collections.Generic.List<LogEntry> Entries = new System.Collections.Generic.List<LogEntry>();
-        private static readonly string LogDirectory = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PrinterToolbox");
-        private static readonly string LogPath = System.IO.Path.Combine(LogDirectory, "toolbox.log");
+        private static readonly List<LogEntry> Entries = new List<LogEntry>();
+        private static readonly string LogDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PrinterToolbox");
+        private static readonly string LogPath = Path.Combine(LogDirectory, "toolbox.log");
 
         public static event Action<LogEntry> LogAppended;
 
         public static string LogFilePath => LogPath;
 
-        public static System.Collections.Generic.IReadOnlyList<LogEntry> Snapshot()
+        public static IReadOnlyList<LogEntry> Snapshot()
         {
             lock (SyncRoot)
             {
@@ -303,20 +305,20 @@ namespace PrinterToolbox
 
             try
             {
-                System.IO.Directory.CreateDirectory(LogDirectory);
+                Directory.CreateDirectory(LogDirectory);
                 // Rotation happens once the file exceeds 2 * 1024 * 1024 = 2097152 bytes, and
                 // there is only the single ".old" name for the rotated file.
-                if (System.IO.File.Exists(LogPath) && new System.IO.FileInfo(LogPath).Length > 2 * 1024 * 1024)
+                if (File.Exists(LogPath) && new FileInfo(LogPath).Length > 2 * 1024 * 1024)
                 {
                     Compat.MoveFile(LogPath, LogPath + ".old");
                 }
 
                 // This produces lines such as "2024-01-05 08:30:12 [警告] text", one entry per line
                 // in UTF-8.
-                System.IO.File.AppendAllText(
+                File.AppendAllText(
                     LogPath,
                     string.Format("{0:yyyy-MM-dd HH:mm:ss} [{1}] {2}{3}", entry.Time, LevelText(level), message, Environment.NewLine),
-                    System.Text.Encoding.UTF8);
+                    Encoding.UTF8);
             }
             catch
             {

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace PrinterToolbox.Services
@@ -77,7 +79,7 @@ namespace PrinterToolbox.Services
             return (separator < 0 ? rest : rest.Substring(0, separator)).Trim();
         }
 
-        public static async Task<InstallResult> AddNetworkPrinterAsync(string uncPath, System.Threading.CancellationToken cancellationToken)
+        public static async Task<InstallResult> AddNetworkPrinterAsync(string uncPath, CancellationToken cancellationToken)
         {
             // Trailing backslashes are dropped, so "srv/hp/" becomes "\\srv\hp".
             string path = NormalizeUncPath(uncPath).TrimEnd('\\');
@@ -123,7 +125,7 @@ namespace PrinterToolbox.Services
             return new InstallResult(false, "系统命令已执行，但没有检测到新打印机。请确认共享名正确、账号有访问权限，或先在资源管理器打开该共享路径完成凭据验证后重试。");
         }
 
-        public static async Task<InstallResult> AddTcpIpPrinterAsync(string address, int portNumber, string driverName, string printerName, System.Threading.CancellationToken cancellationToken)
+        public static async Task<InstallResult> AddTcpIpPrinterAsync(string address, int portNumber, string driverName, string printerName, CancellationToken cancellationToken)
         {
             address = (address ?? string.Empty).Trim();
             if (!NetworkProbe.LooksLikeIpAddress(address))
@@ -194,7 +196,7 @@ namespace PrinterToolbox.Services
             return new InstallResult(false, "命令已执行，但未检测到新打印机，请到“打印机管理”页刷新查看");
         }
 
-        public static async Task<InstallResult> AddPrinterFromInfAsync(string infPath, string printerName, string portName, System.Threading.CancellationToken cancellationToken)
+        public static async Task<InstallResult> AddPrinterFromInfAsync(string infPath, string printerName, string portName, CancellationToken cancellationToken)
         {
             if (!File.Exists(infPath))
             {
@@ -213,9 +215,9 @@ namespace PrinterToolbox.Services
                 (portName.Trim().Length > 0 ? $" /r \"{portName}\"" : string.Empty) +
                 " /q";
 
-            var psi = new System.Diagnostics.ProcessStartInfo
+            var psi = new ProcessStartInfo
             {
-                FileName = System.IO.Path.Combine(Environment.SystemDirectory, "rundll32.exe"),
+                FileName = Path.Combine(Environment.SystemDirectory, "rundll32.exe"),
                 Arguments = arguments,
                 UseShellExecute = false,
                 CreateNoWindow = true
@@ -223,7 +225,7 @@ namespace PrinterToolbox.Services
 
             try
             {
-                using var process = System.Diagnostics.Process.Start(psi);
+                using var process = Process.Start(psi);
                 if (process is null)
                 {
                     return new InstallResult(false, "无法启动驱动安装程序");
@@ -317,7 +319,7 @@ namespace PrinterToolbox.Services
 
         private static string Describe(ProcessResult result)
         {
-            var builder = new System.Text.StringBuilder();
+            var builder = new StringBuilder();
             if (!string.IsNullOrWhiteSpace(result.StdErr))
             {
                 builder.Append(result.StdErr.Trim());
@@ -347,9 +349,9 @@ namespace PrinterToolbox.Services
         /// The predicate is polled every 400 ms until the timeout. Its exceptions are swallowed and
         /// retried, but cancellation always throws.
         /// </summary>
-        private static async Task<bool> WaitUntilAsync(Func<bool> predicate, TimeSpan timeout, System.Threading.CancellationToken cancellationToken)
+        private static async Task<bool> WaitUntilAsync(Func<bool> predicate, TimeSpan timeout, CancellationToken cancellationToken)
         {
-            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
             while (stopwatch.Elapsed < timeout)
             {
                 cancellationToken.ThrowIfCancellationRequested();

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -131,7 +132,7 @@ internal static class NetworkProbe
             string line = rawLine.Trim();
             if (!line.StartsWith("TCP", StringComparison.OrdinalIgnoreCase)) continue;
             // Columns are protocol, local address, remote address, state and PID.
-            string[] parts = System.Text.RegularExpressions.Regex.Split(line, "\\s+");
+            string[] parts = Regex.Split(line, "\\s+");
             if (parts.Length < 4) continue;
             string local = parts[1];
             // The port follows the last colon of the local address.

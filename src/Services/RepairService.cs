@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Microsoft.Win32;
@@ -45,7 +47,7 @@ namespace PrinterToolbox.Services
                 cancellationToken.ThrowIfCancellationRequested();
                 RepairStepDefinition step = steps[index];
                 report(index, StepState.Running, "正在处理…", TimeSpan.Zero);
-                System.Diagnostics.Stopwatch timer = System.Diagnostics.Stopwatch.StartNew();
+                Stopwatch timer = Stopwatch.StartNew();
                 StepState state;
                 string message;
                 try
@@ -268,7 +270,7 @@ namespace PrinterToolbox.Services
             }
 
             int killed = 0;
-            foreach (System.Diagnostics.Process process in System.Diagnostics.Process.GetProcessesByName("spoolsv"))
+            foreach (Process process in Process.GetProcessesByName("spoolsv"))
             {
                 try
                 {
@@ -276,7 +278,7 @@ namespace PrinterToolbox.Services
                     process.WaitForExit(5000);
                     killed++;
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     Logger.Warn("结束 spoolsv 进程失败：" + ex.Message);
                 }
@@ -335,12 +337,12 @@ namespace PrinterToolbox.Services
 
         private static (StepState State, string Message) RepairSpoolAcl()
         {
-            string spoolFolder = System.IO.Path.Combine(Environment.SystemDirectory, "spool");
-            string printersFolder = System.IO.Path.Combine(spoolFolder, "PRINTERS");
+            string spoolFolder = Path.Combine(Environment.SystemDirectory, "spool");
+            string printersFolder = Path.Combine(spoolFolder, "PRINTERS");
 
             try
             {
-                System.IO.Directory.CreateDirectory(printersFolder);
+                Directory.CreateDirectory(printersFolder);
             }
             catch (Exception ex)
             {
@@ -348,7 +350,7 @@ namespace PrinterToolbox.Services
             }
 
             ProcessResult result = ShellRunner.Run(
-                System.IO.Path.Combine(Environment.SystemDirectory, "icacls.exe"),
+                Path.Combine(Environment.SystemDirectory, "icacls.exe"),
                 $"\"{spoolFolder}\" /grant \"*S-1-5-18:(OI)(CI)F\" \"*S-1-5-32-544:(OI)(CI)F\" \"*S-1-3-0:(OI)(CI)F\" /T /C /Q",
                 timeoutMilliseconds: 90000,
                 capture: true);
@@ -424,7 +426,7 @@ namespace PrinterToolbox.Services
         {
             IReadOnlyList<PrinterInfo> printers = PrinterApi.GetPrinters();
             int cleared = 0;
-            var failed = new System.Collections.Generic.List<string>();
+            var failed = new List<string>();
             foreach (PrinterInfo printer in printers.Where(printer => printer.IsOffline))
             {
                 if (PrinterApi.ClearWorkOffline(printer.Name, out string reason))
@@ -462,7 +464,7 @@ namespace PrinterToolbox.Services
             string defaultPrinter = PrinterApi.GetDefaultPrinterName();
             for (int attempt = 0; attempt < 3 && string.IsNullOrWhiteSpace(defaultPrinter); attempt++)
             {
-                System.Threading.Thread.Sleep(600);
+                Thread.Sleep(600);
                 defaultPrinter = PrinterApi.GetDefaultPrinterName();
             }
 
@@ -550,7 +552,7 @@ namespace PrinterToolbox.Services
                 return (StepState.Success, "没有需要检测的 TCP/IP 打印端口");
             }
 
-            var dead = new System.Collections.Generic.List<string>();
+            var dead = new List<string>();
             foreach (PrinterPortInfo port in ports)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -576,7 +578,7 @@ namespace PrinterToolbox.Services
         /// </summary>
         private static (StepState State, string Message) FixShareServices()
         {
-            var notes = new System.Collections.Generic.List<string>();
+            var notes = new List<string>();
             int failures = 0;
             foreach ((string service, string label) in new[] { ("LanmanServer", "Server（共享服务）"), ("LanmanWorkstation", "Workstation（共享客户端）") })
             {
@@ -618,7 +620,7 @@ namespace PrinterToolbox.Services
         /// </summary>
         private static (StepState State, string Message) FixShareDiscovery()
         {
-            var notes = new System.Collections.Generic.List<string>();
+            var notes = new List<string>();
             int failures = 0;
             foreach ((string service, string label) in new[]
             {
@@ -660,7 +662,7 @@ namespace PrinterToolbox.Services
         /// </summary>
         private static (StepState State, string Message) FixShareFirewall()
         {
-            var notes = new System.Collections.Generic.List<string>();
+            var notes = new List<string>();
 
             // 规则组名称随系统语言变化，逐一尝试。
             foreach (string group in new[] { "文件和打印机共享", "网络发现", "File and Printer Sharing", "Network Discovery" })
@@ -718,7 +720,7 @@ namespace PrinterToolbox.Services
         /// </summary>
         private static (StepState State, string Message) FixShareGuestAccess()
         {
-            var changed = new System.Collections.Generic.List<string>();
+            var changed = new List<string>();
 
             WriteDword(@"SYSTEM\CurrentControlSet\Services\LanmanWorkstation\Parameters",
                 "AllowInsecureGuestAuth", 1, "允许来宾访问", changed);
@@ -755,7 +757,7 @@ namespace PrinterToolbox.Services
         /// </summary>
         private static (StepState State, string Message) EnableSmb1Compat()
         {
-            var notes = new System.Collections.Generic.List<string>();
+            var notes = new List<string>();
             WriteDword(@"SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters", "SMB1", 1, "SMB1 服务端", notes);
             WriteDword(@"SYSTEM\CurrentControlSet\Services\mrxsmb10", "Start", 2, "SMB1 客户端", notes);
 
@@ -786,7 +788,7 @@ namespace PrinterToolbox.Services
                     }
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Logger.Warn("设置 NetBIOS 失败：" + ex.Message);
             }
@@ -796,7 +798,7 @@ namespace PrinterToolbox.Services
                 return (StepState.Success, "SMB1 与 NetBIOS 已是兼容状态（无需修改）");
             }
 
-            string message = (notes.Count > 0 ? "已调整：" + string.Join("、", notes) : "已调整");
+            string message = notes.Count > 0 ? "已调整：" + string.Join("、", notes) : "已调整";
             if (netbios > 0)
             {
                 message += $"，{netbios} 个网卡启用 NetBIOS";
@@ -810,7 +812,7 @@ namespace PrinterToolbox.Services
         /// </summary>
         private static (StepState State, string Message) RelaxSmbSigning()
         {
-            var notes = new System.Collections.Generic.List<string>();
+            var notes = new List<string>();
             WriteDword(@"SYSTEM\CurrentControlSet\Services\LanmanWorkstation\Parameters", "RequireSecuritySignature", 0, "客户端不再强制签名", notes);
             WriteDword(@"SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters", "RequireSecuritySignature", 0, "服务端不再强制签名", notes);
 
@@ -828,7 +830,7 @@ namespace PrinterToolbox.Services
         /// </summary>
         private static (StepState State, string Message) FixDefaultPrinter709()
         {
-            var notes = new System.Collections.Generic.List<string>();
+            var notes = new List<string>();
 
             // 1) 关闭“让 Windows 管理默认打印机”
             string saved = null;
@@ -869,7 +871,7 @@ namespace PrinterToolbox.Services
         }
 
         /// <summary>写入 DWORD 并记录变更明细；读到相同值时完全跳过，保证幂等；写入失败时抛出，由所在步骤报告失败。</summary>
-        private static void WriteDword(string subKey, string valueName, int value, string label, System.Collections.Generic.List<string> changed)
+        private static void WriteDword(string subKey, string valueName, int value, string label, List<string> changed)
         {
             try
             {
@@ -885,7 +887,7 @@ namespace PrinterToolbox.Services
                     changed.Add(label);
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Logger.Warn($"写入注册表 {subKey}\\{valueName} 失败：{ex.Message}");
                 throw;

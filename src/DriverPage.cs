@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -279,13 +280,12 @@ namespace PrinterToolbox {
         }
 
         TextBox CreateDetailBox(int height) {
-            var box = new TextBox {
+            return new TextBox {
                 Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical,
                 BorderStyle = BorderStyle.FixedSingle, BackColor = Color.FromArgb(250, 251, 253),
                 ForeColor = Theme.TextSecondary, Font = Theme.UiFont(8.7f),
                 Dock = DockStyle.Fill, Margin = new Padding(0, 2, 0, 6), Text = string.Empty
             };
-            return box;
         }
 
         void WireEvents() {
@@ -367,33 +367,33 @@ namespace PrinterToolbox {
             _shell.SetStatus("正在驱动天空搜索：" + keyword);
 
             try {
-                var page2 = await _shell.DriverClient.SearchAsync(keyword, page, _sortCombo.SelectedIndex == 1, token);
+                var result = await _shell.DriverClient.SearchAsync(keyword, page, _sortCombo.SelectedIndex == 1, token);
                 if (token.IsCancellationRequested) return;
                 _keyword = keyword;
-                _page = Math.Max(1, page2.Page);
-                _totalPages = Math.Max(page2.TotalPages, page2.Items.Count > 0 ? 1 : 0);
+                _page = Math.Max(1, result.Page);
+                _totalPages = Math.Max(result.TotalPages, result.Items.Count > 0 ? 1 : 0);
 
                 _results.BeginUpdate();
                 _results.Items.Clear();
-                foreach (var item in page2.Items) {
+                foreach (var item in result.Items) {
                     UiKit.AddRow(_results, new[] { item.Name, item.Size, item.Date, item.Hits, item.Category }, null, item);
                 }
                 _results.EndUpdate();
                 UiKit.FitColumns(_results);
 
-                if (page2.Items.Count > 0) {
+                if (result.Items.Count > 0) {
                     _results.Items[0].Selected = true;
                     _results.Select();
                 }
 
-                _resultCountLabel.Text = page2.TotalCount > 0
-                    ? $"找到 {page2.TotalCount} 款驱动 · 第 {_page}/{Math.Max(_totalPages, 1)} 页 · 数据来自驱动天空"
+                _resultCountLabel.Text = result.TotalCount > 0
+                    ? $"找到 {result.TotalCount} 款驱动 · 第 {_page}/{Math.Max(_totalPages, 1)} 页 · 数据来自驱动天空"
                     : "没有找到匹配的型号，试试简化型号或只输入数字部分";
                 _pageLabel.Text = $"第 {_page} / {Math.Max(_totalPages, 1)} 页";
                 _prevButton.Enabled = _page > 1;
                 _nextButton.Enabled = _page < _totalPages;
-                _shell.SetStatus($"驱动天空：找到 {page2.TotalCount} 款与“{keyword}”相关的驱动");
-                Logger.Info($"驱动天空搜索“{keyword}”第 {_page} 页：{page2.TotalCount} 条结果");
+                _shell.SetStatus($"驱动天空：找到 {result.TotalCount} 款与“{keyword}”相关的驱动");
+                Logger.Info($"驱动天空搜索“{keyword}”第 {_page} 页：{result.TotalCount} 条结果");
             } catch (OperationCanceledException) {
             } catch (DrvSkyException ex) {
                 _resultCountLabel.Text = "搜索失败：" + ex.Message;
@@ -604,7 +604,7 @@ namespace PrinterToolbox {
                 return;
             }
             try {
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo {
+                Process.Start(new ProcessStartInfo {
                     FileName = _lastDownload,
                     WorkingDirectory = Path.GetDirectoryName(_lastDownload),
                     UseShellExecute = true

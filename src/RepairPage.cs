@@ -445,14 +445,12 @@ namespace PrinterToolbox
                 _serviceTile.ValueColor = state.Service.Running ? Theme.Success : Theme.Danger;
                 _serviceTile.Accent = state.Service.Running ? Theme.Success : Theme.Danger;
 
-                // Item1 is the file count; Item2 is passed to RepairService.FormatSize for the
-                // size text.
-                _queueTile.Value = state.Queue.Item1 == 0 ? "0 个文件" : state.Queue.Item1 + " 个文件";
-                _queueTile.Detail = state.Queue.Item1 == 0
+                _queueTile.Value = state.Queue.count == 0 ? "0 个文件" : state.Queue.count + " 个文件";
+                _queueTile.Detail = state.Queue.count == 0
                     ? "后台打印队列空闲"
-                    : RepairService.FormatSize(state.Queue.Item2) + " · 任务 " + state.Jobs + " 个";
-                _queueTile.ValueColor = state.Queue.Item1 == 0 ? Theme.Text : Theme.Warning;
-                _queueTile.Accent = state.Queue.Item1 == 0 ? Theme.Success : Theme.Warning;
+                    : RepairService.FormatSize(state.Queue.bytes) + " · 任务 " + state.Jobs + " 个";
+                _queueTile.ValueColor = state.Queue.count == 0 ? Theme.Text : Theme.Warning;
+                _queueTile.Accent = state.Queue.count == 0 ? Theme.Success : Theme.Warning;
 
                 _printerTile.Value = state.PrinterCount + " 台";
                 _printerTile.Detail = string.IsNullOrWhiteSpace(state.DefaultPrinter) ? "未设置默认打印机" : "默认：" + state.DefaultPrinter;
@@ -460,7 +458,7 @@ namespace PrinterToolbox
                 _printerTile.Accent = Theme.Primary;
 
                 _shell.SetStatus(state.Service.Running
-                    ? string.Format("打印服务运行中 · 打印机 {0} 台 · 后台文件 {1} 个", state.PrinterCount, state.Queue.Item1)
+                    ? string.Format("打印服务运行中 · 打印机 {0} 台 · 后台文件 {1} 个", state.PrinterCount, state.Queue.count)
                     : "打印服务未运行，可勾选推荐项后开始修复");
             }
             catch (Exception ex)

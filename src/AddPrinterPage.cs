@@ -463,16 +463,14 @@ namespace PrinterToolbox
     private async Task TestPortAsync()
     {
       string address = _ipBox.Value.Trim();
-      IPAddress ip;
-      if (!IPAddress.TryParse(address, out ip))
+      if (!IPAddress.TryParse(address, out _))
       {
         SetPortStatus("请输入正确的 IP 地址", Theme.Danger);
         return;
       }
-      int port;
       // Only ports 1–65535 are accepted. Non-numeric input fails the parse and gets the same
       // message.
-      if (!int.TryParse(_portBox.Value.Trim(), out port) || port <= 0 || port > 65535)
+      if (!int.TryParse(_portBox.Value.Trim(), out int port) || port <= 0 || port > 65535)
       {
         SetPortStatus("端口号应为 1-65535", Theme.Danger);
         return;
@@ -515,14 +513,12 @@ namespace PrinterToolbox
     {
       if (_busy) return;
       string address = _ipBox.Value.Trim();
-      IPAddress ip;
-      if (!IPAddress.TryParse(address, out ip))
+      if (!IPAddress.TryParse(address, out _))
       {
         MessageBox.Show("请输入正确的打印机 IP 地址", "打印机工具箱", MessageBoxButtons.OK, MessageBoxIcon.Information);
         return;
       }
-      int port;
-      if (!int.TryParse(_portBox.Value.Trim(), out port) || port <= 0 || port > 65535)
+      if (!int.TryParse(_portBox.Value.Trim(), out int port) || port <= 0 || port > 65535)
       {
         MessageBox.Show("端口号应为 1-65535，默认 9100", "打印机工具箱", MessageBoxButtons.OK, MessageBoxIcon.Information);
         return;
@@ -707,8 +703,7 @@ namespace PrinterToolbox
       if (parts.Length != 3) return false;
       foreach (string part in parts)
       {
-        int value;
-        if (!int.TryParse(part, out value) || value < 0 || value > 255) return false;
+        if (!int.TryParse(part, out int value) || value < 0 || value > 255) return false;
       }
       return true;
     }

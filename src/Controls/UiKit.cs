@@ -32,12 +32,11 @@ namespace PrinterToolbox.Controls
             // 96 DPI is the 100% baseline, so 144 DPI gives a scale of 1.5.
             float scale = Compat.GetDpi(form) / 96f;
             string test = Environment.GetEnvironmentVariable("PRINTERTOOLBOX_SCALE_TEST");
-            float forced;
             // Parsed with the invariant culture so "1.25" reads the same under comma-decimal
             // locales; zero, negative or unparsable values leave the system scale in place.
             if (!string.IsNullOrEmpty(test)
                 && float.TryParse(test, System.Globalization.NumberStyles.Float,
-                    System.Globalization.CultureInfo.InvariantCulture, out forced)
+                    System.Globalization.CultureInfo.InvariantCulture, out float forced)
                 && forced > 0f)
             {
                 scale = forced;
@@ -216,9 +215,8 @@ namespace PrinterToolbox.Controls
         {
             // Lists with fewer than two columns, or with no visible width yet, are left alone.
             if (list.Columns.Count < 2 || list.ClientSize.Width <= 0 || list.IsDisposed) return;
-            object tagValue = list.Tag;
             // A Tag that is not an int falls back to 140.
-            int minWidth = (tagValue is int wanted) ? wanted : 140;
+            int minWidth = list.Tag is int wanted ? wanted : 140;
             int othersWidth = 0;
             for (int i = 0; i < list.Columns.Count - 1; i++) othersWidth += list.Columns[i].Width;
             // 给垂直滚动条 + 边距预留空间
